@@ -1,0 +1,11 @@
+using System;
+
+namespace LANNOLIX.NewRelic
+{
+	[Flags]
+	public enum PostOptions
+	{
+		None = 0,
+		EchoPostJson = 1
+	}
+}
