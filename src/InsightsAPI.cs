@@ -279,10 +279,17 @@ namespace LANNOLIX.NewRelic
 				_timeAtLastPost = Time.realtimeSinceStartup;
 			}
 
-			// Events from a failed post keep isSending set, so later SendPostQueueYield calls skip
-			// them; only this retry chain resends them.
+			// Events from a failed post are no longer in flight, so the retry chain, or any later
+			// SendPostQueueYield call, takes them again.
 			if (worker.responseCodeType != RestWorkerBase.ResponseCodeType.Success)
 			{
+				foreach (var item in postList)
+				{
+					var tempPostStatus = _postQueue[item];
+					tempPostStatus.isSending = false;
+					_postQueue[item] = tempPostStatus;
+				}
+
 				// The first failure does not back off by time; it waits for a connectivity check
 				// and resumes at retry count 1.
 				if (retryCount == 0)

@@ -79,6 +79,25 @@ public class InsightsAPITests : IDisposable
 		return collector.GetEvents().Select(evt => (string)evt["eventType"]).ToArray();
 	}
 
+	[Fact]
+	public void RetriesAFailedSendAfterTheNetworkCheck()
+	{
+		int port = FreePort();
+		var offline = new InsightsAPI(Key, Uri(port));
+		offline.AddToPostQueue(Event("A")).AddToPostQueue(Event("B"));
+		Start(offline.SendPostQueueYield());
+		var records = new List<RestRequestData>();
+		Assert.True(Frames(() => { RestMonitor.Instance.GetRequests(records); return records.Count > 0; }));
+		var late = new EventCollector(port, Key);
+		late.Start();
+		bool emptied = Frames(() => offline.postQueueCount == 0, 8);
+		late.Stop();
+		offline.Dispose();
+		Assert.True(emptied);
+		Assert.Equal(2, late.GetEvents().Count);
+		Assert.Equal(0, offline.bytesCount);
+	}
+
 	static IParamCommand<RestWorkerBase> Flag(bool[] done)
 	{
 		return ParamCommand.Obtain<bool[], RestWorkerBase>(done, (d, w) => d[0] = true);
