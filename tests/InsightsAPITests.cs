@@ -225,21 +225,13 @@ public class InsightsAPITests : IDisposable
 		string echoed = null;
 		Application.LogCallback onLog = (condition, stackTrace, type) => echoed = condition;
 		Application.logMessageReceived += onLog;
-		api.AddToPostQueue(Event("Echo"));
+		var value = "say \"hi\"\nbye";
+		api.AddToPostQueue(new InsightsEvent { { "eventType", "Echo" }, { "value", value } });
 		Start(api.SendPostQueueYield(null, 1, PostOptions.EchoPostJson));
 		Application.logMessageReceived -= onLog;
 		Assert.True(Frames(() => api.postQueueCount == 0));
 		Assert.StartsWith("Post : ", echoed);
 		Assert.True(JToken.DeepEquals(JArray.Parse(echoed.Substring(7)), new JArray(collector.GetEvents())));
-	}
-
-	[Fact]
-	public void ValuesArriveAsTheyWere()
-	{
-		var value = "say \"hi\"\nbye";
-		api.AddToPostQueue(new InsightsEvent { { "eventType", "Quote" }, { "value", value } });
-		Start(api.SendPostQueueYield());
-		Assert.True(Frames(() => api.postQueueCount == 0));
 		Assert.Equal(value, (string)collector.GetEvents()[0]["value"]);
 	}
 
