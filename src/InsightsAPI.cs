@@ -294,7 +294,7 @@ namespace LANNOLIX.NewRelic
 				// and resumes at retry count 1.
 				if (retryCount == 0)
 				{
-					yield return ResumeRetriesIfInternetConnectivityCheckSucceeds(onComplete);
+					yield return ResumeRetriesIfInternetConnectivityCheckSucceeds(onComplete, priority);
 
 					yield break;
 				}
@@ -343,19 +343,20 @@ namespace LANNOLIX.NewRelic
 			AnywhereCoroutine.Instance.unmanaged.StartCoroutine(SendPostQueueYield());
 		}
 
-		private IEnumerator ResumeRetriesIfInternetConnectivityCheckSucceeds(IParamCommand<RestWorkerBase> onComplete)
+		private IEnumerator ResumeRetriesIfInternetConnectivityCheckSucceeds(IParamCommand<RestWorkerBase> onComplete, int priority)
 		{
 			OnCheckInternetConnection param = _onCheckInternetConnectionPool.Obtain();
 			param.api = this;
 			param.onComplete = onComplete;
+			param.priority = priority;
 
 			var cmd = ParamCommand.Obtain<OnCheckInternetConnection, bool>(param, (p, isConnected) =>
 			{
 				if (isConnected)
 				{
-					// Retries start with a count of 1 and the default priority and options,
-					// whatever the original call used.
-					AnywhereCoroutine.Instance.unmanaged.StartCoroutine(p.api.SendPostQueueYield_Impl(1, p.onComplete));
+					// Retries start with a count of 1 and the original priority, with the default
+					// options whatever the original call used.
+					AnywhereCoroutine.Instance.unmanaged.StartCoroutine(p.api.SendPostQueueYield_Impl(1, p.onComplete, p.priority));
 				}
 				// The pooled parameter is returned whether or not the connection check succeeded.
 				p.api._onCheckInternetConnectionPool.Recycle(p);
@@ -463,6 +464,7 @@ namespace LANNOLIX.NewRelic
 		{
 			public InsightsAPI api;
 			public IParamCommand<RestWorkerBase> onComplete;
+			public int priority;
 		}
 	}
 }

@@ -86,6 +86,7 @@ public class InsightsAPITests : IDisposable
 		var offline = new InsightsAPI(Key, Uri(port));
 		offline.AddToPostQueue(Event("A")).AddToPostQueue(Event("B"));
 		Start(offline.SendPostQueueYield());
+		offline.Post(Event("C"));
 		var records = new List<RestRequestData>();
 		Assert.True(Frames(() => { RestMonitor.Instance.GetRequests(records); return records.Count > 0; }));
 		var late = new EventCollector(port, Key);
@@ -94,7 +95,7 @@ public class InsightsAPITests : IDisposable
 		late.Stop();
 		offline.Dispose();
 		Assert.True(emptied);
-		Assert.Equal(2, late.GetEvents().Count);
+		Assert.Equal(3, late.GetEvents().Count);
 		Assert.Equal(0, offline.bytesCount);
 	}
 
