@@ -26,8 +26,6 @@ namespace LANNOLIX.NewRelic
 			{
 				paramLength = evtBytes.Length;
 			}
-			byte[] temp;
-			temp = evtBytes;
 
 			MemoryStream output = _memoryStreamPool.Obtain();
 			// Reset because a pooled stream may still hold an earlier payload.
@@ -38,7 +36,7 @@ namespace LANNOLIX.NewRelic
 			// pooled stream; ToArray must come after this block.
 			using (var gzip = new GZipStream(output, CompressionMode.Compress, true))
 			{
-				gzip.Write(temp, 0, paramLength);
+				gzip.Write(evtBytes, 0, paramLength);
 			}
 			var arr = output.ToArray();
 			_memoryStreamPool.Recycle(output);
