@@ -249,8 +249,8 @@ namespace LANNOLIX.NewRelic
 					}),
 					onComplete);
 
-			// Mark each ISendingEvent as _isSending so it won't 
-			// be send in multiple packages, failing individually.
+			// Mark each event as isSending so it won't
+			// be sent in multiple packages, failing individually.
 			foreach (var item in postList)
 			{
 				// PostQueueStatus is a struct, so the copy must be written back into the
