@@ -263,7 +263,7 @@ namespace LANNOLIX.NewRelic
 			yield return worker.Send();
 
 			worker.Handle();
-			if (worker.WasSuccessful() == true)
+			if (worker.WasSuccessful())
 			{
 				foreach (var evt in postList)
 				{
